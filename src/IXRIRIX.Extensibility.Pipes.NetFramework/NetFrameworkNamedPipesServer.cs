@@ -73,7 +73,8 @@ namespace IXRIRIX.Extensibility.Pipes.NetFramework
                             var ct = CancellationTokenSource.CreateLinkedTokenSource(token, localCt.Token);
 
                             Logger.Info("Waiting for a named pipes client");
-                            await pipeServer.WaitForConnectionAsync(token);
+                            await await Task.WhenAny(pipeServer.WaitForConnectionAsync(token), token.WhenCanceled());
+                            token.ThrowIfCancellationRequested();
                             Logger.Info("New named pipes client accepted!");
 
                             void SendMessages(object sender, PipesEventEventArgs args)
@@ -119,6 +120,10 @@ namespace IXRIRIX.Extensibility.Pipes.NetFramework
                                                 {
                                                     // ignored
                                                 }
+                                            }
+                                            else
+                                            {
+                                                break;
                                             }
                                         }
                                     }
