@@ -24,8 +24,10 @@ namespace IXRIRIX.Extensibility.Pipes.NetFramework.Tests
             {
                 using (var client = Connect(_name))
                 {
-                    Assert.Equal(messages[0], await Exchange(client, messages[0]));
-                    Assert.Equal(messages[1], await Exchange(client, messages[1]));
+                    foreach (var message in messages)
+                    {
+                        Assert.Equal(message, await Exchange(client, message));
+                    }
                 }
             }
             Assert.Equal(2, handler.Resets);
