@@ -109,7 +109,7 @@ namespace IXRIRIX.Extensibility.Pipes.NetFramework
                                         var buffer = new byte[4096];
                                         while (pipeServer.IsConnected)
                                         {
-                                            var readBytes = await pipeServer.ReadAsync(buffer, 0, 4096, ct.Token);
+                                            var readBytes = await pipeServer.ReadAsync(buffer, 0, buffer.Length, ct.Token);
                                             if (readBytes > 0)
                                             {
                                                 try
