@@ -64,7 +64,7 @@ namespace IXRIRIX.Extensibility.Pipes.NetFramework
                         PipeSecurity pipeSecurity = new PipeSecurity();
                         pipeSecurity.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
                                                 
-                        pipeServer = System.IO.Pipes.NamedPipeServerStreamConstructors.New(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, pipeSecurity);
+                        pipeServer = NamedPipeServerStreamConstructors.New(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, pipeSecurity);
 
                         while (!token.IsCancellationRequested)
                         {
