@@ -35,9 +35,9 @@ namespace IXRIRIX.Extensibility.Pipes.NetFramework
 
         public async Task RemoveHandler(string name)
         {
-            if (_handlers.TryRemove(name, out var handler))
+            if (_handlers.TryRemove(name, out var server))
             {
-                await handler.Cancel();
+                await server.Cancel();
             }
         }
 
